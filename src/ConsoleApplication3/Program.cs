@@ -222,7 +222,7 @@ namespace ConsoleApplication1
                 {
                     string fileloc = args[0];
                     byte[] file = File.ReadAllBytes(fileloc);
-                    byte[] returned_data = new byte[((int)file.Length - 16)];
+                    byte[] returned_data = new byte[524288];
 
                     for (int i = 0; i < 5; i++)
                     {
@@ -321,7 +321,11 @@ namespace ConsoleApplication1
                                         bankhigh++;
                                     }
                                     byte[] tmpfile = new byte[524288];
-                                    Array.ConstrainedCopy(file, 16, tmpfile, 0, tmpfile.Length);
+                                    int banksize = Convert.ToInt16(file[4]) * 16384;
+                                    for (int j = 0; j < (int)tmpfile.Length / banksize; j++)
+                                    {
+                                        Array.ConstrainedCopy(file, 16, tmpfile, j * banksize, banksize);
+                                    }
 
                                     if (returned_data.SequenceEqual(tmpfile))
                                     {
