@@ -95,7 +95,7 @@ namespace ConsoleApplication1
                     string fileloc = args[0];
 
                     byte[] file = File.ReadAllBytes(fileloc);
-                    byte[] returned_data = new byte[((int)file.Length - 16)];
+                    byte[] returned_data = new byte[file.Length - 16];
 
                     // ID Check
                     myport.Write(erase_all, 0, 1);
@@ -141,7 +141,7 @@ namespace ConsoleApplication1
                                 {
                                     int banksize = Convert.ToInt16(file[4]) * 16384;
                                     byte[] tmpfile = new byte[524288];
-                                    for (int j = 0; j < (int)tmpfile.Length / banksize; j++)
+                                    for (int j = 0; j < tmpfile.Length / banksize; j++)
                                     {
                                         Array.ConstrainedCopy(file, 16, tmpfile, j * banksize, banksize);
                                     }
@@ -277,7 +277,7 @@ namespace ConsoleApplication1
                                 {
                                     int banksize = Convert.ToInt16(file[4]) * 16384;
                                     byte[] tmpfile = new byte[524288];
-                                    for (int j = 0; j < (int)tmpfile.Length / banksize; j++)
+                                    for (int j = 0; j < tmpfile.Length / banksize; j++)
                                     {
                                         Array.ConstrainedCopy(file, 16, tmpfile, j * banksize, banksize);
                                     }
@@ -322,7 +322,7 @@ namespace ConsoleApplication1
                                     }
                                     byte[] tmpfile = new byte[524288];
                                     int banksize = Convert.ToInt16(file[4]) * 16384;
-                                    for (int j = 0; j < (int)tmpfile.Length / banksize; j++)
+                                    for (int j = 0; j < tmpfile.Length / banksize; j++)
                                     {
                                         Array.ConstrainedCopy(file, 16, tmpfile, j * banksize, banksize);
                                     }
