@@ -186,7 +186,7 @@ namespace ConsoleApplication1
                                             int bytesToRead = 32;
                                             do
                                             {
-                                            } while (myport.BytesToRead < 32);
+                                            } while (myport.BytesToRead < bytesToRead);
                                             myport.Read(returned_data, j + i, bytesToRead);
                                         }
                                         bankhigh++;
@@ -315,7 +315,7 @@ namespace ConsoleApplication1
                                             do
                                             {
                                                 Thread.Sleep(1);
-                                            } while (myport.BytesToRead < 512);
+                                            } while (myport.BytesToRead < bytesToRead);
                                             myport.Read(returned_data, j + i, bytesToRead);
                                         }
                                         bankhigh++;
